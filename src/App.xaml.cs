@@ -6,9 +6,6 @@ namespace OopsSetup
 {
     public partial class App : Application
     {
-        /// <summary>
-        /// Placed far off screen so the window still renders for the snapshot without being seen.
-        /// </summary>
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -19,6 +16,7 @@ namespace OopsSetup
             if (i >= 0 && i + 1 < e.Args.Length)
             {
                 win.SnapshotMode = true; win.ShowActivated = false;
+                // Placed far off screen so the window still renders for the snapshot without being seen.
                 win.WindowStartupLocation = WindowStartupLocation.Manual;
                 win.Left = -20000;
                 win.Show();
